@@ -24,6 +24,7 @@ sealed class WaveOutput : IDisposable {
 
     static readonly int HeaderSize=Marshal.SizeOf(typeof(WaveHeader));
     static readonly int FlagsOffset=(int)Marshal.OffsetOf(typeof(WaveHeader),"Flags");
+    static readonly int LengthOffset=(int)Marshal.OffsetOf(typeof(WaveHeader),"BufferLength");
     readonly IPcmSource pcm;
     readonly IntPtr device;
     readonly IntPtr[] headers=new IntPtr[BufferCount];
@@ -84,7 +85,7 @@ sealed class WaveOutput : IDisposable {
             if(count==0){queued[i]=false;return;}
             read+=count;Scale(count);
             Marshal.Copy(buffer,0,data[i],count);
-            Marshal.WriteInt32(headers[i],(int)Marshal.OffsetOf(typeof(WaveHeader),"BufferLength"),count);
+            Marshal.WriteInt32(headers[i],LengthOffset,count);
             Marshal.WriteInt32(headers[i],FlagsOffset,Marshal.ReadInt32(headers[i],FlagsOffset)&~WhdrDone);
             waveOutWrite(device,headers[i],HeaderSize);queued[i]=true;next=(i+1)%BufferCount;
         }
