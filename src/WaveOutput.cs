@@ -62,9 +62,10 @@ sealed class WaveOutput : IDisposable {
     }}
     public bool Finished{get{
         if(!exhausted)return false;
-        for(int i=0;i<BufferCount;i++)if(queued[i]&&(Marshal.ReadInt32(headers[i],FlagsOffset)&WhdrDone)==0)return false;
+        for(int i=0;i<BufferCount;i++)if(Queued(i))return false;
         return true;
     }}
+    bool Queued(int i)=>queued[i]&&(Marshal.ReadInt32(headers[i],FlagsOffset)&WhdrDone)==0;
     public void Seek(double seconds,bool paused){
         waveOutReset(device);
         for(int i=0;i<BufferCount;i++)queued[i]=false;
@@ -78,7 +79,7 @@ sealed class WaveOutput : IDisposable {
     public void Pump(){
         while(!exhausted){
             int i=next;
-            if(queued[i]&&(Marshal.ReadInt32(headers[i],FlagsOffset)&WhdrDone)==0)return;
+            if(Queued(i))return;
             int wanted=(int)Math.Min(buffer.Length,end-read);
             int count=wanted>0?pcm.Read(read,buffer,wanted)/blockAlign*blockAlign:0;
             if(count<buffer.Length)exhausted=true;

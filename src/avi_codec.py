@@ -35,7 +35,7 @@ class Avi:
                 f.seek(start)
                 kind = f.read(4)
                 if fourcc == b"LIST" and kind == b"hdrl":
-                    self._header(f.read(size - 4))
+                    self._header(f, start + 4, start + size)
                 elif fourcc == b"LIST" and kind == b"movi":
                     self._movi(f, start + 4, start + size)
                 elif fourcc == b"idx1":
@@ -71,19 +71,15 @@ class Avi:
             yield fourcc, position + 8, size
             position += 8 + size + (size & 1)
 
-    @staticmethod
-    def _parts(data):
-        position = 0
-        while position + 8 <= len(data):
-            fourcc, size = struct.unpack_from("<4sI", data, position)
-            yield fourcc, data[position + 8:position + 8 + size]
-            position += 8 + size + (size & 1)
-
-    def _header(self, data):
-        for fourcc, body in self._parts(data):
-            if fourcc != b"LIST" or body[:4] != b"strl":
+    def _header(self, f, start, end):
+        for fourcc, position, size in self._chunks(f, start, end):
+            f.seek(position)
+            if fourcc != b"LIST" or f.read(4) != b"strl":
                 continue
-            parts = dict(self._parts(body[4:]))
+            parts = {}
+            for kind, inner, length in self._chunks(f, position + 4, position + size):
+                f.seek(inner)
+                parts[kind] = f.read(length)
             header, fmt = parts.get(b"strh", b""), parts.get(b"strf", b"")
             if len(header) >= 28:
                 scale, rate = struct.unpack_from("<II", header, 20)
