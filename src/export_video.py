@@ -55,7 +55,7 @@ def convert(args, videos, partial):
                         f.seek(offset)
                         out.writeframesraw(f.read(size))
         audio_codec = ["-c:a", "pcm_u8" if first.bits == 8 else "pcm_s16le"] if args.format == "avi" else []
-        log = open(os.path.join(temporary, "ffmpeg.log"), "w+")
+        log = tempfile.TemporaryFile("w+")  # outside the temporary folder, which is removed while it is open
         ffmpeg = subprocess.Popen(
             ["ffmpeg", "-y", "-loglevel", "error", "-f", "rawvideo", "-pix_fmt", "rgb555le",
              "-s", "%dx%d" % (first.width, first.height), "-r", repr(float(first.fps)), "-i", "pipe:0", "-i", sound,

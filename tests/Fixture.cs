@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -48,8 +49,9 @@ static class Fixture {
         while(!condition()){if(DateTime.UtcNow>end)return false;Application.DoEvents();Thread.Sleep(10);}
         return true;
     }
-    public static T Get<T>(object target,string name)=>(T)target.GetType().GetField(name,System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance)!.GetValue(target);
-    public static void Set(object target,string name,object value)=>target.GetType().GetField(name,System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance)!.SetValue(target,value);
+    const BindingFlags Private=BindingFlags.NonPublic|BindingFlags.Instance|BindingFlags.Static;
+    public static T Get<T>(object target,string name)=>(T)target.GetType().GetField(name,Private)!.GetValue(target);
+    public static void Set(object target,string name,object value)=>target.GetType().GetField(name,Private)!.SetValue(target,value);
     public static object Call(object target,string name,params object[] arguments)=>
-        typeof(Player).GetMethod(name,System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.Static)!.Invoke(target,arguments);
+        typeof(Player).GetMethod(name,Private)!.Invoke(target,arguments);
 }
