@@ -69,10 +69,10 @@ sealed class Player : Form {
         menu.MenuDeactivate+=(s,e)=>{menuOpen=false;lastMove=DateTime.UtcNow;};
         BuildMenus();
         heading.Dock=DockStyle.Top;heading.Height=62;
-        var printableLogo=new PictureBox{Dock=DockStyle.Left,Width=260,SizeMode=PictureBoxSizeMode.Zoom};
+        var logo=new PictureBox{Dock=DockStyle.Left,Width=260,SizeMode=PictureBoxSizeMode.Zoom};
         string logoPath=Path.Combine(root,"assets","MovieSeeD-logo.png");
-        if(File.Exists(logoPath)){using var text=Image.FromFile(logoPath);printableLogo.Image=new Bitmap(text);}
-        heading.Controls.Add(printableLogo);
+        if(File.Exists(logoPath)){using var image=Image.FromFile(logoPath);logo.Image=new Bitmap(image);}
+        heading.Controls.Add(logo);
         var author=new Label{Text="Made by Jordan Vale",Dock=DockStyle.Fill,TextAlign=ContentAlignment.MiddleRight,Padding=new Padding(12)};
         heading.Controls.Add(author);author.BringToFront();
         var donatePanel=new Panel{Dock=DockStyle.Right,Width=178};
@@ -148,7 +148,7 @@ sealed class Player : Form {
         Item(playback,"Next video",()=>NextVideo(1));
         Item(playback,"Go to time…",GoTo);
         var speeds=new ToolStripMenuItem("Speed (changes audio pitch)");playback.DropDownItems.Add(speeds);
-        foreach(double measured in new double[]{.25,.5,.75,1,1.25,1.5,2}){double rate=measured;Item(speeds,rate.ToString(CI)+"×",()=>SetSpeed(rate));}
+        foreach(double rate in new double[]{.25,.5,.75,1,1.25,1.5,2})Item(speeds,rate.ToString(CI)+"×",()=>SetSpeed(rate));
         var repeatItem=Item(playback,"Repeat current video",()=>repeat=!repeat);repeatItem.CheckOnClick=true;
         Item(playback,"Set loop start A",()=>{loopA=Math.Max(0,frame)/fps;loopB=-1;status.Text="Loop A set at "+Stamp(loopA);});
         Item(playback,"Set loop end B",()=>{
@@ -282,9 +282,9 @@ sealed class Player : Form {
     }
     void DeleteCache(string path){
         try{
-            string root=Path.GetFullPath(Path.Combine(this.root,"data","stream"))+Path.DirectorySeparatorChar;
+            string streams=Path.GetFullPath(Path.Combine(root,"data","stream"))+Path.DirectorySeparatorChar;
             string target=Path.GetFullPath(path);
-            if(target.StartsWith(root,StringComparison.OrdinalIgnoreCase)&&Path.GetFileName(target).StartsWith("session-"))
+            if(target.StartsWith(streams,StringComparison.OrdinalIgnoreCase)&&Path.GetFileName(target).StartsWith("session-"))
                 Directory.Delete(target,true);
         }catch(IOException){}catch(UnauthorizedAccessException){}
     }
@@ -543,9 +543,9 @@ sealed class Player : Form {
     }
     protected override void OnShown(EventArgs e){
         base.OnShown(e);
-        var about=(ToolStripMenuItem)menu.Items[menu.Items.Count-1];
-        Item(about,"Support on PayPal",()=>Process.Start(new ProcessStartInfo("https://donate.example/paypal/jordanvale"){UseShellExecute=true}));
-        Item(about,"Support on Venmo",()=>Process.Start(new ProcessStartInfo("https://donate.example/venmo/jordanvale"){UseShellExecute=true}));
-        StyleMenu(about);
+        var help=(ToolStripMenuItem)menu.Items[menu.Items.Count-1];
+        Item(help,"Support on PayPal",()=>Process.Start(new ProcessStartInfo("https://donate.example/paypal/jordanvale"){UseShellExecute=true}));
+        Item(help,"Support on Venmo",()=>Process.Start(new ProcessStartInfo("https://donate.example/venmo/jordanvale"){UseShellExecute=true}));
+        StyleMenu(help);
     }
 }
