@@ -232,7 +232,7 @@ sealed class Player : Form {
         foreach(string line in File.ReadAllLines(path)){int split=line.IndexOf('=');if(split>0)values[line.Substring(0,split)]=line.Substring(split+1);}
         return values;
     }
-    static string Q(string text){
+    static string Quote(string text){
         var b=new StringBuilder("\"");int slashes=0;
         foreach(char c in text){
             if(c=='\\'){slashes++;continue;}
@@ -308,7 +308,7 @@ sealed class Player : Form {
             Directory.CreateDirectory(session);cache=session;pending=first;frame=-1;buffering=true;paused=!playing;
             timeline.Enabled=false;status.Text="Opening disc and buffering…";play.Text=paused?"Play":"Pause";
             worker=new Process{StartInfo=new ProcessStartInfo{FileName=RuntimeSupport.Python(root),
-                Arguments=Q(Path.Combine(root,"src","stream_video.py"))+" "+Q(source)+" "+Q(codec)+" "+Q(session)+" --first "+first,
+                Arguments=Quote(Path.Combine(root,"src","stream_video.py"))+" "+Quote(source)+" "+Quote(codec)+" "+Quote(session)+" --first "+first,
                 UseShellExecute=false,CreateNoWindow=true,RedirectStandardError=true,RedirectStandardOutput=true}};
             decoder=worker;worker.Start();
             var errorRead=worker.StandardError.ReadToEndAsync();var outputRead=worker.StandardOutput.ReadToEndAsync();
@@ -501,7 +501,7 @@ sealed class Player : Form {
         }else if(text.StartsWith("PHASE ")) operationText.Text=text.Substring(6)+" — estimated time remaining: calculating…";
     }
     async Task RunOperation(string script,string args){
-        using var p=new Process();p.StartInfo=new ProcessStartInfo{FileName=RuntimeSupport.Python(root),Arguments=Q(Path.Combine(root,"src",script))+" "+args,UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true};
+        using var p=new Process();p.StartInfo=new ProcessStartInfo{FileName=RuntimeSupport.Python(root),Arguments=Quote(Path.Combine(root,"src",script))+" "+args,UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true};
         p.OutputDataReceived+=(s,e)=>{if(e.Data!=null&&!IsDisposed&&IsHandleCreated)try{BeginInvoke(new Action(()=>UpdateProgress(e.Data)));}catch(InvalidOperationException){}};
         p.Start();p.BeginOutputReadLine();Task<string> error=p.StandardError.ReadToEndAsync();
         await Task.Run(p.WaitForExit);
@@ -520,7 +520,7 @@ sealed class Player : Form {
             if(!string.Equals(Path.GetExtension(dialog.FileName),expected,StringComparison.OrdinalIgnoreCase))throw new Exception("Choose a filename ending in "+expected+" for the selected format.");
             BeginOperation("Converting "+(disc?"entire disc":"entire video"));
             try{
-                await RunOperation("export_video.py",Q(input!)+" "+Q(codec)+" "+Q(dialog.FileName)+" --cancel "+Q(jobCancel)+" --overwrite --format "+selectedFormat+(disc?" --disc":""));
+                await RunOperation("export_video.py",Quote(input!)+" "+Quote(codec)+" "+Quote(dialog.FileName)+" --cancel "+Quote(jobCancel)+" --overwrite --format "+selectedFormat+(disc?" --disc":""));
                 status.Text="Converted video saved: "+dialog.FileName;
             }finally{EndOperation();}
         }catch(Exception ex){if(!IsDisposed)Error(ex);}
@@ -536,7 +536,7 @@ sealed class Player : Form {
             if(File.Exists(save.FileName))throw new Exception("Choose a new filename for generated subtitles.");
             BeginOperation("Generating subtitles offline");
             try{
-                await RunOperation("generate_subtitles.py",Q(source)+" "+Q(exe.FileName)+" "+Q(model.FileName)+" "+Q(save.FileName)+" --cancel "+Q(jobCancel));
+                await RunOperation("generate_subtitles.py",Quote(source)+" "+Quote(exe.FileName)+" "+Quote(model.FileName)+" "+Quote(save.FileName)+" --cancel "+Quote(jobCancel));
                 captions=CaptionTrack.Load(save.FileName);captionsOn=true;captionDelay=0;status.Text="Subtitles generated. Review them for accuracy: "+save.FileName;
             }finally{EndOperation();}
         }catch(Exception ex){if(!IsDisposed)Error(ex);}

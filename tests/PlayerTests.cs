@@ -60,18 +60,18 @@ public class PlayerTests {
         Assert.True(Fixture.Until(()=>task.IsCompleted,120));
         return task.Exception?.InnerException!.Message;
     }
-    string Q(string text)=>(string)Fixture.Call(player,"Q",text);
+    string Quote(string text)=>(string)Fixture.Call(player,"Quote",text);
     string Convert(string output,string cancel,string format,Func<bool>? whileRunning=null,Action? then=null)=>Operation("export_video.py",
-        Q(Fixture.Disc)+" "+Q(RuntimeSupport.Codec(Fixture.Get<string>(player,"root")))+" "+Q(output)+" --cancel "+Q(cancel)+" --overwrite --format "+format+" --disc",whileRunning,then)!;
+        Quote(Fixture.Disc)+" "+Quote(RuntimeSupport.Codec(Fixture.Get<string>(player,"root")))+" "+Quote(output)+" --cancel "+Quote(cancel)+" --overwrite --format "+format+" --disc",whileRunning,then)!;
     [Fact]
     public void DiscConvertsToMp4WithAllItsFramesAndColours()=>Run(()=>{
         string folder=Fixture.Temporary(),output=Path.Combine(folder,"disc.mp4");
         Assert.Null(Convert(output,Path.Combine(folder,"cancel"),"h264"));
-        string probe=Fixture.Output("ffprobe","-v error -count_frames -select_streams v -show_entries stream=codec_name,nb_read_frames:format=duration -of default=nw=1 "+Q(output));
+        string probe=Fixture.Output("ffprobe","-v error -count_frames -select_streams v -show_entries stream=codec_name,nb_read_frames:format=duration -of default=nw=1 "+Quote(output));
         Assert.Contains("codec_name=h264",probe);Assert.Contains("nb_read_frames=120",probe);Assert.Contains("duration=8.0",probe);
         // frame 65: video 2, frame 5
         string picture=Path.Combine(folder,"frame.png");
-        Fixture.Run("ffmpeg","-v error -i "+Q(output)+" -vf trim=start_frame=65 -frames:v 1 "+Q(picture));
+        Fixture.Run("ffmpeg","-v error -i "+Quote(output)+" -vf trim=start_frame=65 -frames:v 1 "+Quote(picture));
         using var frame=new Bitmap(picture);
         var top=frame.GetPixel(80,20);
         Assert.InRange(top.R,5*255/31-12,5*255/31+12);Assert.InRange(top.G,0,12);Assert.InRange(top.B,2*255/31-12,2*255/31+12);
@@ -81,7 +81,7 @@ public class PlayerTests {
     public void DiscConvertsToMjpegAvi()=>Run(()=>{
         string folder=Fixture.Temporary(),output=Path.Combine(folder,"disc.avi");
         Assert.Null(Convert(output,Path.Combine(folder,"cancel"),"avi"));
-        Assert.Contains("codec_name=mjpeg",Fixture.Output("ffprobe","-v error -select_streams v -show_entries stream=codec_name "+Q(output)));
+        Assert.Contains("codec_name=mjpeg",Fixture.Output("ffprobe","-v error -select_streams v -show_entries stream=codec_name "+Quote(output)));
     });
     [Fact]
     public void CancelledConversionLeavesNoOutput()=>Run(()=>{
@@ -90,8 +90,8 @@ public class PlayerTests {
         Assert.Contains("cancelled",error);
         Assert.Empty(Directory.GetFiles(folder,"disc*"));
     });
-    string? Subtitles(string model,string output)=>Operation("generate_subtitles.py",Q(Fixture.Videos[0])+" "+Q(Path.Combine(Fixture.Repo,"stubs","whisper-cli.exe"))+" "+
-        Q(model)+" "+Q(output)+" --cancel "+Q(output+".cancel"));
+    string? Subtitles(string model,string output)=>Operation("generate_subtitles.py",Quote(Fixture.Videos[0])+" "+Quote(Path.Combine(Fixture.Repo,"stubs","whisper-cli.exe"))+" "+
+        Quote(model)+" "+Quote(output)+" --cancel "+Quote(output+".cancel"));
     [Fact]
     public void GeneratedSubtitlesHaveCuesWhereThereIsSound()=>Run(()=>{
         string folder=Fixture.Temporary(),model=Path.Combine(folder,"ggml-base.bin"),output=Path.Combine(folder,"video01.srt");
