@@ -31,7 +31,7 @@ public static class DiscExtract
         if (dict < 4 || dict > 6) throw new InvalidDataException("Invalid dictionary size");
         Codes lengths = LengthCodes();
         Codes distances = DistanceCodes();
-        int[] seeds = new[] { 3, 2, 4, 5, 6, 7, 8, 9, 10, 12, 16, 24, 40, 72, 136, 264 };
+        int[] lengthBases = new[] { 3, 2, 4, 5, 6, 7, 8, 9, 10, 12, 16, 24, 40, 72, 136, 264 };
         byte[] output = new byte[size];
         int outPos = 0;
         while (true)
@@ -43,7 +43,7 @@ public static class DiscExtract
                 continue;
             }
             int group = lengths.Read(bits);
-            int length = seeds[group] + bits.Read(Math.Max(0, group - 7));
+            int length = lengthBases[group] + bits.Read(Math.Max(0, group - 7));
             if (length == 519) break;
             int distanceExtra = length == 2 ? 2 : dict;
             int distance = (distances.Read(bits) << distanceExtra) + bits.Read(distanceExtra) + 1;
@@ -58,7 +58,7 @@ public static class DiscExtract
     private static int U32(byte[] b, int p)
     {
         uint v = BitConverter.ToUInt32(b, p);
-        if (v > 2147483647u) throw new InvalidDataException("Integer overflow");
+        if (v > int.MaxValue) throw new InvalidDataException("Integer overflow");
         return (int)v;
     }
 
