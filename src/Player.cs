@@ -216,7 +216,7 @@ sealed class Player : Form {
     string Preferences=>Path.Combine(root,"data","preferences.ini");
     void LoadPreferences(){
         try{var values=ReadIni(Preferences);
-            if(values.ContainsKey("volume")&&int.TryParse(values["volume"],out int saved))volume.Value=Math.Max(0,Math.Min(199,saved));
+            if(values.ContainsKey("volume")&&int.TryParse(values["volume"],out int saved))volume.Value=Math.Max(0,Math.Min(volume.Maximum,saved));
             contrast=values.ContainsKey("contrast")&&values["contrast"]=="1";
             if(values.ContainsKey("aspect")&&double.TryParse(values["aspect"],NumberStyles.Float,CI,out double aspect))screen.Aspect=Math.Max(0,Math.Min(4,aspect));
         }catch(IOException){}
@@ -424,8 +424,8 @@ sealed class Player : Form {
         }
         status.Text="Playback speed: "+speed.ToString(CI)+"× (audio pitch changes)";
     }
-    void ChangeVolume(int delta){volume.Value=Math.Max(0,Math.Min(199,volume.Value+delta));ShowVolume();}
-    void ShowVolume(){double level=volume.Value/199.0;screen.ShowFeedback(volume.Value==0?"MUTED":"VOLUME",volume.Value+"%",level,true);}
+    void ChangeVolume(int delta){volume.Value=Math.Max(0,Math.Min(volume.Maximum,volume.Value+delta));ShowVolume();}
+    void ShowVolume(){double level=volume.Value/(double)volume.Maximum;screen.ShowFeedback(volume.Value==0?"MUTED":"VOLUME",volume.Value+"%",level,true);}
     void KeyboardSeek(double seconds){
         if(busy||source.Length==0)return;
         int target=Math.Max(0,Math.Min(Math.Max(0,total-1),(buffering?pending:Math.Max(0,frame))+(int)Math.Round(seconds*fps)));
@@ -496,7 +496,7 @@ sealed class Player : Form {
         var exported=Regex.Match(text,@"PROGRESS (\d+)/(\d+) ([\d.]+) fps");
         if(exported.Success){
             double done=double.Parse(exported.Groups[1].Value,CI),total=double.Parse(exported.Groups[2].Value,CI),rate=double.Parse(exported.Groups[3].Value,CI);
-            progress.Style=ProgressBarStyle.Continuous;progress.Value=(int)Math.Min(1000,done*1000/Math.Max(1,total));
+            progress.Style=ProgressBarStyle.Continuous;progress.Value=(int)Math.Min(progress.Maximum,done*progress.Maximum/Math.Max(1,total));
             operationText.Text=string.Format(CI,"Converting full video: {0:0.0}% — Estimated time remaining: {1}",done*100/total,rate>0?Stamp((total-done)/rate):"calculating…");
         }else if(text.StartsWith("PHASE ")) operationText.Text=text.Substring(6)+" — estimated time remaining: calculating…";
     }
