@@ -435,8 +435,7 @@ sealed class Player : Form {
     }
     void UpdatePointer(Point local){
         if(!full)return;
-        var live=ClientRectangle;
-        if(live.Contains(local)&&(local.Y>=ClientSize.Height-36||(bottom.Visible&&bottom.Bounds.Contains(local))))Reveal();
+        if(ClientRectangle.Contains(local)&&(local.Y>=ClientSize.Height-36||(bottom.Visible&&bottom.Bounds.Contains(local))))Reveal();
     }
     void Mute(){
         if(volume.Value>0){lastVolume=volume.Value;volume.Value=0;}else volume.Value=lastVolume;
